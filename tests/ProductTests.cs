@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -47,8 +46,7 @@ namespace EVRAFEN
             return Task.Run(() =>
             {
                 byte[] request = new byte[length];
-                for (int got = 0; got < length; )
-                    got += device.Read(request, got, length - got);
+                device.BaseStream.ReadExactly(request, 0, length);
                 if (reply != null)
                     device.Write(reply, 0, reply.Length);
                 return request;
