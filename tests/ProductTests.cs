@@ -64,68 +64,68 @@ namespace EVRAFEN
         }
 
         [Fact]
-        public void Get_Version_ReturnsTheReplysText()
+        public async Task Get_Version_ReturnsTheReplysText()
         {
             Task<byte[]> request = Answer(2, Reply(0x01, (byte)'1', (byte)'.', (byte)'2'));
             string version;
             Assert.True(product.Get_Version(out version));
             Assert.Equal("1.2", version);
-            Assert.Equal(new byte[] { 0x01, 0x01 }, request.Result);
+            Assert.Equal(new byte[] { 0x01, 0x01 }, await request);
         }
 
         [Fact]
-        public void Get_Product_Id_ReturnsReplyBytesOneAndTwo()
+        public async Task Get_Product_Id_ReturnsReplyBytesOneAndTwo()
         {
             Task<byte[]> request = Answer(2, Reply(0x72, 0x34, 0x12));
             ushort productId;
             Assert.True(product.Get_Product_Id(out productId));
             Assert.Equal(0x1234, productId);
-            Assert.Equal(new byte[] { 0x72, 0x72 }, request.Result);
+            Assert.Equal(new byte[] { 0x72, 0x72 }, await request);
         }
 
         [Fact]
-        public void Write_Flash_Code_SendsAddressLengthAndData()
+        public async Task Write_Flash_Code_SendsAddressLengthAndData()
         {
             Task<byte[]> request = Answer(11, Reply(0xf1));
             Assert.True(product.Write_Flash_Code(0x08001000, new byte[] { 0xaa, 0xbb, 0xcc }));
-            Assert.Equal(new byte[] { 0xf1, 0x00, 0x10, 0x00, 0x08, 0x03, 0x00, 0xaa, 0xbb, 0xcc, 0x37 }, request.Result);
+            Assert.Equal(new byte[] { 0xf1, 0x00, 0x10, 0x00, 0x08, 0x03, 0x00, 0xaa, 0xbb, 0xcc, 0x37 }, await request);
         }
 
         [Fact]
-        public void Set_Program_Start_SendsTheAddress()
+        public async Task Set_Program_Start_SendsTheAddress()
         {
             Task<byte[]> request = Answer(6, Reply(0xf7));
             Assert.True(product.Set_Program_Start(0x08001000));
-            Assert.Equal(new byte[] { 0xf7, 0x00, 0x10, 0x00, 0x08, 0xef }, request.Result);
+            Assert.Equal(new byte[] { 0xf7, 0x00, 0x10, 0x00, 0x08, 0xef }, await request);
         }
 
         [Fact]
-        public void Audio_Chip_Erase_SendsTheEraseByte()
+        public async Task Audio_Chip_Erase_SendsTheEraseByte()
         {
             Task<byte[]> request = Answer(3, Reply(0xf2));
             Assert.True(product.Audio_Chip_Erase(1));
-            Assert.Equal(new byte[] { 0xf2, 0x01, 0xf3 }, request.Result);
+            Assert.Equal(new byte[] { 0xf2, 0x01, 0xf3 }, await request);
         }
 
         [Fact]
-        public void Audio_Download_Enable_SendsTheCommand()
+        public async Task Audio_Download_Enable_SendsTheCommand()
         {
             Task<byte[]> request = Answer(3, Reply(0xf4));
             Assert.True(product.Audio_Download_Enable());
-            Assert.Equal(new byte[] { 0xf4, 0x00, 0xf4 }, request.Result);
+            Assert.Equal(new byte[] { 0xf4, 0x00, 0xf4 }, await request);
         }
 
         [Fact]
         public void Get_Version_BareReplyGivesNoVersion()
         {
-            Task<byte[]> request = Answer(2, Reply(0x01));
+            Answer(2, Reply(0x01));
             string version;
             Assert.True(product.Get_Version(out version));
             Assert.Null(version);
         }
 
         [Fact]
-        public void Get_Version_FailsWithoutAMatchingValidReply()
+        public async Task Get_Version_FailsWithoutAMatchingValidReply()
         {
             byte[] badCheckSum = Reply(0x01, (byte)'1');
             badCheckSum[badCheckSum.Length - 1] ^= 0xff;
@@ -134,7 +134,7 @@ namespace EVRAFEN
             {
                 Task<byte[]> request = Answer(2, reply);
                 Assert.False(product.Get_Version(out version));
-                request.Wait();
+                await request;
             }
         }
     }
