@@ -1,5 +1,5 @@
 // A stand-in for the device that Product drives, not the device itself: it answers each command on
-// a serial line and prints what it asked. Run it on one end of a socat pty pair:
+// a serial line and prints what each write asked. Run it on one end of a socat pty pair:
 // Device PORT VERSION PRODUCT_ID
 using System;
 using System.IO;
@@ -35,8 +35,8 @@ namespace EVRAFEN
                 line.ReadExactly(cmd, 1, length);
                 if (cmd[0] == 0xf1)
                 {
-                    line.ReadExactly(cmd, 7, BitConverter.ToUInt16(cmd, 5));
                     length += BitConverter.ToUInt16(cmd, 5);
+                    line.ReadExactly(cmd, 7, length - 6);
                 }
                 line.ReadExactly(cmd, 1 + length, 1);
                 if (Xor(cmd, length + 2) != 0)
